@@ -76,7 +76,7 @@ namespace CyriFen
 
                 if (nodeProc != null) {
                     nodeProc.EnableRaisingEvents = true;
-                    nodeProc.Exited += (e, s) => {
+                    nodeProc.Exited += (s, e) => {
                         Log("node exited unexpectedly");
                         // Cleanup kills node on purpose, which also raises Exited. The flag
                         // suppresses the warning balloon in that case, while the log line is still
@@ -98,11 +98,11 @@ namespace CyriFen
             tray.Icon = LoadIcon();
             tray.Text = "示例工程资料管理系统";
             tray.Visible = true;
-            tray.DoubleClick += (e, s) => OpenSystem();
+            tray.DoubleClick += (s, e) => OpenSystem();
             var menu = new ContextMenu();
-            menu.MenuItems.Add("打开系统", (e, s) => OpenSystem());
+            menu.MenuItems.Add("打开系统", (s, e) => OpenSystem());
             menu.MenuItems.Add("-");
-            menu.MenuItems.Add("退出", (e, s) => ExitApp());
+            menu.MenuItems.Add("退出", (s, e) => ExitApp());
             tray.ContextMenu = menu;
         }
 
