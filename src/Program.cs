@@ -317,12 +317,12 @@ namespace CyriFen
                     try { nsp.Kill(); } catch {}
                     Log("netstat timeout, killed");
                 }
-                string out_ = File.Exists(outFile) ? File.ReadAllText(outFile) : "";
-                Log("netstat output length=" + out_.Length);
+                string output = File.Exists(outFile) ? File.ReadAllText(outFile) : "";
+                Log("netstat output length=" + output.Length);
                 // The trailing space keeps the port from matching as a prefix of a longer number.
                 // For example, ":7890 " does not match ":78901".
                 string marker = ":" + port + " ";
-                foreach (var line in out_.Split(new[] { '\n' })) {
+                foreach (var line in output.Split(new[] { '\n' })) {
                     if (line.IndexOf("LISTENING", StringComparison.OrdinalIgnoreCase) >= 0 && line.IndexOf(marker, StringComparison.Ordinal) >= 0) {
                         var parts = line.Trim().Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                         int pid;
